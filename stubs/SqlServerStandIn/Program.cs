@@ -380,6 +380,8 @@ namespace Alveren.Feanor.StandIn
         void Execute(byte type, byte[] message, Tokens output)
         {
             byte done = (byte)(type == 0x03 ? 0xFE : 0xFD);
+            if (type == 0x03)
+                output.ResultDone = 0xFF;
             try
             {
                 int position = BitConverter.ToInt32(message, 0); // past ALL_HEADERS
@@ -424,7 +426,6 @@ namespace Alveren.Feanor.StandIn
                 position += 2 * length + 1; // and the status flags
                 values.Add(new KeyValuePair<string, object>(name, ReadValue(message, ref position)));
             }
-            output.ResultDone = 0xFF;
             if (procedure != null)
                 return db.Call(procedure, values, output);
             string sql = (string)values[0].Value;

@@ -48,7 +48,8 @@ namespace Alveren.Feanor.Biz.Tests
                          (chamber.MIDS, chamber.Description, chamber.Interval, chamber.Network, chamber.ServerType, chamber.Active, chamber.RS485, chamber.Humidity));
             Assert.Equal(pk, chambers.GetByMIDS(101).PK);
             Assert.True(chambers.Modify(new Chamber(pk, 101, "Renamed", 30, "Net", (ServerType)2, true, true, false)));
-            Assert.Equal(("Renamed", 30, true, false), (chambers.GetByPK(pk).Description, chambers.GetByPK(pk).Interval, chambers.GetByPK(pk).RS485, chambers.GetByPK(pk).Humidity));
+            Chamber modified = chambers.GetByPK(pk);
+            Assert.Equal(("Renamed", 30, true, false), (modified.Description, modified.Interval, modified.RS485, modified.Humidity));
             Assert.Contains(chambers.GetAllActive(), c => c.PK == pk);
 
             Assert.True(chambers.Delete(chamber));
