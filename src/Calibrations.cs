@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using Alveren.Feanor.Model;
 
 namespace Alveren.Feanor.Biz {
@@ -94,7 +95,7 @@ namespace Alveren.Feanor.Biz {
 			double X3 = calibration.Xvalues[2];
 			double X4 = calibration.Xvalues[3];
             string query =
-				string.Format("INSERT INTO Calibrations (SensorPK, Release, Expiry, Creation, c0, c1, c2, c3, U, X1, X2, X3, X4) " +
+				string.Format(CultureInfo.InvariantCulture, "INSERT INTO Calibrations (SensorPK, Release, Expiry, Creation, c0, c1, c2, c3, U, X1, X2, X3, X4) " +
 					          "VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}', '{11}', '{12}');", 
 					          calibration.SensorPK, 
 					          SQLMethods.FormatSQL(calibration.Release), 
@@ -179,7 +180,8 @@ namespace Alveren.Feanor.Biz {
 				throw ex;
 			}
 			finally{
-				rdr.Close();
+				if(rdr != null)
+					rdr.Close();
 				myConnection.Close();
 			}
 

@@ -90,8 +90,8 @@ namespace Alveren.Feanor.Biz {
 			               + "WHERE PK=@pk;";
 
 
+            SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
             try {
-                SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand(query, myConnection);
                 myCommand.Parameters.AddWithValue("@mids", chamber.MIDS);
@@ -108,10 +108,12 @@ namespace Alveren.Feanor.Biz {
                 myCommand.Parameters.AddWithValue("@humiditychamber", chamber.Humidity);
                 myCommand.Parameters.AddWithValue("@pk", chamber.PK);
                 myCommand.ExecuteNonQuery();
-                myConnection.Close();
                 return true;
             }catch(Exception ex) {
                 throw ex;
+            }
+            finally {
+                myConnection.Close();
             }
 			
 		}
@@ -125,8 +127,8 @@ namespace Alveren.Feanor.Biz {
             // SCOPE_IDENTITY returns the PK from this batch's insert; as a decimal it is parsed
             // via text.
             query = query + "SELECT SCOPE_IDENTITY();";
+            SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
             try {
-                SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand(query, myConnection);
                 myCommand.Parameters.AddWithValue("@mids", chamber.MIDS);
@@ -138,11 +140,13 @@ namespace Alveren.Feanor.Biz {
                 myCommand.Parameters.AddWithValue("@rs485", chamber.RS485);
                 myCommand.Parameters.AddWithValue("@humiditychamber", chamber.Humidity);
                 int pk = int.Parse(myCommand.ExecuteScalar().ToString());
-                myConnection.Close();
                 return pk;
 			}
 			catch (Exception ex) {
 				throw ex;
+			}
+			finally {
+				myConnection.Close();
 			}
 		}
 
@@ -169,7 +173,8 @@ namespace Alveren.Feanor.Biz {
 				throw ex;
 			}
 			finally {
-				rdr.Close();
+				if(rdr != null)
+					rdr.Close();
 				myConnection.Close();
 			}
 

@@ -191,7 +191,8 @@ namespace Alveren.Feanor.Biz {
 				throw ex;
 			}
 			finally {
-				rdr.Close();
+				if(rdr != null)
+					rdr.Close();
 				myConnection.Close();
 			}
 			
@@ -219,7 +220,8 @@ namespace Alveren.Feanor.Biz {
 				throw ex;
 			}
 			finally {
-				rdr.Close();
+				if(rdr != null)
+					rdr.Close();
 				myConnection.Close();
 			}
 			
@@ -265,7 +267,8 @@ namespace Alveren.Feanor.Biz {
             }
             finally
             {
-                rdr.Close();
+                if (rdr != null)
+                    rdr.Close();
                 myConnection.Close();
             }
             return list;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Alveren.Feanor.Biz
 {
@@ -19,7 +20,7 @@ namespace Alveren.Feanor.Biz
             if (dt == null) { return null; }
             // Example: 2021-03-04 05:06:07.089 becomes "2021-03-04 05:06:07:089". A colon, not a
             // dot, separates the milliseconds.
-            return String.Format("{0:yyyy-MM-dd HH:mm:ss:fff}", dt);
+            return String.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss:fff}", dt);
         }
 
         /// <summary>
@@ -29,7 +30,7 @@ namespace Alveren.Feanor.Biz
         /// <returns>A correctly formatted SQL compatible DateTime string.</returns>
         public static string FormatSQL(this DateTime dt)
         {
-            return String.Format("{0:yyyy-MM-dd HH:mm:ss:fff}", dt);
+            return String.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss:fff}", dt);
         }
 
         /// <summary>

@@ -152,8 +152,8 @@ namespace Alveren.Feanor.Biz {
 			               "Enabled=@enabled, ApplyCalibration=@applycalibration " +
 			               "WHERE PK=@pk;";
 
+			SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
 			try {
-				SqlConnection myConnection = new SqlConnection(Alveren.Feanor.Biz.Properties.Settings.Default.FeanorConnStr);
 				myConnection.Open();
 				SqlCommand myCommand = new SqlCommand(query, myConnection);
 				myCommand.Parameters.AddWithValue("@id", sensor.ID);
@@ -168,11 +168,13 @@ namespace Alveren.Feanor.Biz {
 				myCommand.Parameters.AddWithValue("@applycalibration", sensor.ApplyCalibration);
 				myCommand.Parameters.AddWithValue("@pk", sensor.PK);
 				myCommand.ExecuteNonQuery();
-				myConnection.Close();
 				return true;
 			}
 			catch (Exception ex) {
 				throw ex;
+			}
+			finally {
+				myConnection.Close();
 			}
 		}
 

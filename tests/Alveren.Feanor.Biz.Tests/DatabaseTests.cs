@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Alveren.Feanor.Biz;
@@ -98,6 +100,12 @@ namespace Alveren.Feanor.Biz.Tests
             Assert.Equal(new[] { newerPK, olderPK }, calibrations.GetBySensorPK(301).Select(c => c.PK));
             Assert.Equal(newerPK, calibrations.GetLastCreatedBySensorPK(301).PK);
             Assert.Null(calibrations.GetLastCreatedBySensorPK(-1));
+
+            // A decimal comma and a dot between hours and minutes in the caller's culture change nothing stored.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("da-DK");
+            try { Assert.True(calibrations.Equal(older, calibrations.GetByPK(calibrations.Add(older)))); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -144,6 +152,18 @@ namespace Alveren.Feanor.Biz.Tests
             Assert.False(results.Exists(new Result(-1, 0, 0, Now, 0)));
             Assert.Null(results.GetLastBySensorPK(502, true));
             Assert.Equal(Now.AddDays(-2), results.GetLastBySensorPK(502).TimeStamp);
+
+            // With the database unreachable, the caller gets the connection's own error.
+            ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(Results).Assembly
+                .GetType("Alveren.Feanor.Biz.Properties.Settings").GetProperty("Default").GetValue(null);
+            object connection = settings["FeanorConnStr"];
+            settings["FeanorConnStr"] = "Data Source=tcp:127.0.0.1,1; timeout=1";
+            try
+            {
+                Assert.Throws<SqlException>(() => results.GetByPK(last.PK));
+                Assert.Throws<SqlException>(() => results.GetLastBySensorPK(501));
+            }
+            finally { settings["FeanorConnStr"] = connection; }
         }
 
         [Fact]
