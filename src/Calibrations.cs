@@ -67,7 +67,7 @@ namespace Alveren.Feanor.Biz {
 				// Dividing by a zero B coefficient is avoided; in that case A must be exactly zero
 				// as well.
 				if(B.Coefficients[i] != 0) {
-					double ratio = (double)A.Coefficients[i] / (double)B.Coefficients[i];
+					double ratio = A.Coefficients[i] / B.Coefficients[i];
 					ratio = Math.Abs(ratio - 1);
 					if(ratio > 0.0000001) {
 						return false;
@@ -86,14 +86,6 @@ namespace Alveren.Feanor.Biz {
 		/// at least four entries, or an IndexOutOfRangeException is thrown before any SQL runs.
 		/// </summary>
 		public int Add(Calibration calibration) {
-			double c0 = calibration.Coefficients[0];
-			double c1 = calibration.Coefficients[1];
-			double c2 = calibration.Coefficients[2];
-			double c3 = calibration.Coefficients[3];
-			double X1 = calibration.Xvalues[0];
-			double X2 = calibration.Xvalues[1];
-			double X3 = calibration.Xvalues[2];
-			double X4 = calibration.Xvalues[3];
             string query =
 				string.Format(CultureInfo.InvariantCulture, "INSERT INTO Calibrations (SensorPK, Release, Expiry, Creation, c0, c1, c2, c3, U, X1, X2, X3, X4) " +
 					          "VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}', '{11}', '{12}');", 
@@ -101,12 +93,12 @@ namespace Alveren.Feanor.Biz {
 					          SQLMethods.FormatSQL(calibration.Release), 
 					          SQLMethods.FormatSQL(calibration.Expiry), 
 					          SQLMethods.FormatSQL(calibration.Creation),
-					          c0, 
-					          c1, 
-					          c2, 
-					          c3,
+					          calibration.Coefficients[0], 
+					          calibration.Coefficients[1], 
+					          calibration.Coefficients[2], 
+					          calibration.Coefficients[3],
 					          calibration.Uncertainty,
-					          X1, X2, X3, X4);
+					          calibration.Xvalues[0], calibration.Xvalues[1], calibration.Xvalues[2], calibration.Xvalues[3]);
 			// SCOPE_IDENTITY returns the identity created by this batch's insert, so concurrent
 			// inserts on other connections don't affect the returned PK.
 			query = query + "SELECT SCOPE_IDENTITY();";
@@ -198,25 +190,15 @@ namespace Alveren.Feanor.Biz {
 
 			// GetFloat only accepts a SQL real column; a float(53) column would throw
 			// InvalidCastException. A NULL in any of these columns also throws.
-			double c0 = myReader.GetFloat(5);
-			double c1 = myReader.GetFloat(6);
-			double c2 = myReader.GetFloat(7);
-			double c3 = myReader.GetFloat(8);
-			double U = myReader.GetFloat(9);
-			double X1 = myReader.GetFloat(10);
-			double X2 = myReader.GetFloat(11);
-			double X3 = myReader.GetFloat(12);
-			double X4 = myReader.GetFloat(13);
+			coefficients[0] = myReader.GetFloat(5);
+			coefficients[1] = myReader.GetFloat(6);
+			coefficients[2] = myReader.GetFloat(7);
+			coefficients[3] = myReader.GetFloat(8);
 
-			coefficients[0] = c0;
-			coefficients[1] = c1;
-			coefficients[2] = c2;
-			coefficients[3] = c3;
-
-			xvalues[0] = X1;
-			xvalues[1] = X2;
-			xvalues[2] = X3;
-			xvalues[3] = X4;
+			xvalues[0] = myReader.GetFloat(10);
+			xvalues[1] = myReader.GetFloat(11);
+			xvalues[2] = myReader.GetFloat(12);
+			xvalues[3] = myReader.GetFloat(13);
 
 			return new Calibration(myReader.GetInt32(0), 
 								   myReader.GetInt32(1), 
@@ -224,7 +206,7 @@ namespace Alveren.Feanor.Biz {
 								   myReader.GetDateTime(3), 
 								   myReader.GetDateTime(4), 
 								   coefficients, 
-								   U, 
+								   myReader.GetFloat(9), 
 								   xvalues);
 		}
 

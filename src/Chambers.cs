@@ -97,9 +97,9 @@ namespace Alveren.Feanor.Biz {
                 myCommand.Parameters.AddWithValue("@mids", chamber.MIDS);
                 // Null description and network are stored as empty strings, because the readers
                 // call GetString, which throws on a database NULL.
-                myCommand.Parameters.AddWithValue("@description", (object)chamber.Description ?? string.Empty);
+                myCommand.Parameters.AddWithValue("@description", chamber.Description ?? string.Empty);
                 myCommand.Parameters.AddWithValue("@interval", chamber.Interval);
-                myCommand.Parameters.AddWithValue("@network", (object)chamber.Network ?? string.Empty);
+                myCommand.Parameters.AddWithValue("@network", chamber.Network ?? string.Empty);
                 // ServerType is stored by its numeric value, so the enum's member values must stay
                 // stable.
                 myCommand.Parameters.AddWithValue("@servertype", (int)chamber.ServerType);
@@ -132,15 +132,14 @@ namespace Alveren.Feanor.Biz {
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand(query, myConnection);
                 myCommand.Parameters.AddWithValue("@mids", chamber.MIDS);
-                myCommand.Parameters.AddWithValue("@description", (object)chamber.Description ?? string.Empty);
+                myCommand.Parameters.AddWithValue("@description", chamber.Description ?? string.Empty);
                 myCommand.Parameters.AddWithValue("@interval", chamber.Interval);
-                myCommand.Parameters.AddWithValue("@network", (object)chamber.Network ?? string.Empty);
+                myCommand.Parameters.AddWithValue("@network", chamber.Network ?? string.Empty);
                 myCommand.Parameters.AddWithValue("@servertype", (int)chamber.ServerType);
                 myCommand.Parameters.AddWithValue("@active", chamber.Active);
                 myCommand.Parameters.AddWithValue("@rs485", chamber.RS485);
                 myCommand.Parameters.AddWithValue("@humiditychamber", chamber.Humidity);
-                int pk = int.Parse(myCommand.ExecuteScalar().ToString());
-                return pk;
+                return int.Parse(myCommand.ExecuteScalar().ToString());
 			}
 			catch (Exception ex) {
 				throw ex;

@@ -148,10 +148,9 @@ namespace Alveren.Feanor.Biz
                     conn.Open();
                     SqlCommand cmd = new SqlCommand(sql, conn);
                     AddParameters(cmd, p);
-                    object val = cmd.ExecuteScalar();
                     // SCOPE_IDENTITY comes back as a decimal, so it is parsed through its string
                     // form rather than cast.
-                    return int.Parse(val.ToString());
+                    return int.Parse(cmd.ExecuteScalar().ToString());
                 }
             }
             catch (Exception err)

@@ -160,7 +160,7 @@ namespace Alveren.Feanor.Biz {
 				myCommand.Parameters.AddWithValue("@chamberpk", sensor.ChamberPK);
 				// A null description is stored as an empty string, because the readers use
 				// GetString, which throws on a database NULL.
-				myCommand.Parameters.AddWithValue("@description", (object)sensor.Description ?? string.Empty);
+				myCommand.Parameters.AddWithValue("@description", sensor.Description ?? string.Empty);
 				// The enum is stored by its numeric value, so reordering SensorType members
 				// changes the meaning of stored rows.
 				myCommand.Parameters.AddWithValue("@type", (int)sensor.Type);
@@ -193,7 +193,7 @@ namespace Alveren.Feanor.Biz {
 				SqlCommand myCommand = new SqlCommand(query, myConnection);
 				myCommand.Parameters.AddWithValue("@id", sensor.ID);
 				myCommand.Parameters.AddWithValue("@chamberpk", sensor.ChamberPK);
-				myCommand.Parameters.AddWithValue("@description", (object)sensor.Description ?? string.Empty);
+				myCommand.Parameters.AddWithValue("@description", sensor.Description ?? string.Empty);
 				myCommand.Parameters.AddWithValue("@type", (int)sensor.Type);
 				myCommand.Parameters.AddWithValue("@enabled", sensor.Enabled);
 				myCommand.Parameters.AddWithValue("@applycalibration", sensor.ApplyCalibration);
