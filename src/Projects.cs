@@ -320,4 +320,4 @@ namespace Alveren.Feanor.Biz
             return lp;
         }
     } // End Class
-} // End namespsace
+} // End namespace

@@ -26,7 +26,7 @@ namespace Alveren.Feanor.Biz.Tests
     }
 
     /// <summary>
-    /// The jobs that go to the FEANOR database, each through the library's own classes. Every test
+    /// Tests of what the library does in the FEANOR database, through its own classes. Every test
     /// uses chamber numbers of its own, as they share one database.
     /// </summary>
     public class DatabaseTests : IClassFixture<StandInFixture>
